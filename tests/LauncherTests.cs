@@ -66,7 +66,7 @@ public class LauncherTests : IDisposable
     public void PythonThatFailsToStartShowsABox()
     {
         AddStub("SA_Ped_Manager.pyw");
-        File.WriteAllText(Path.Combine(app, "pythonw.exe"), "#!/bin/sh\necho \"$0\"\n");
+        File.SetUnixFileMode(WritePython(app, "pythonw.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
 
         Assert.Equal((1, ""), Run(null, true));
     }
