@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Collections.Generic;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using Microsoft.Win32;
 
@@ -204,7 +205,9 @@ internal static class Launcher
                 {
                     if (key == null) continue;
                     string[] versions = key.GetSubKeyNames();
-                    Array.Sort(versions, StringComparer.OrdinalIgnoreCase);
+                    // Numbers in the names are zero-padded for sorting, so that 3.10 follows 3.9.
+                    string[] sortKeys = Array.ConvertAll(versions, v => Regex.Replace(v, @"\d+", m => m.Value.PadLeft(10, '0')));
+                    Array.Sort(sortKeys, versions, StringComparer.OrdinalIgnoreCase);
                     Array.Reverse(versions); // Newest versions first
 
                     foreach (string ver in versions)

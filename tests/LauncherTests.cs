@@ -83,9 +83,9 @@ public class LauncherTests : IDisposable
             WritePython(Path.Combine(app, "python"), "pythonw.exe"),
             WritePython(Path.Combine(app, "runtime"), "pythonw.exe"),
             WritePython(onPath, "pythonw.exe"),
+            WritePython(Path.Combine(root, "3.10"), "pythonw.exe"),
             WritePython(Path.Combine(root, "windowed"), "pythonw.exe"),
             WritePython(Path.Combine(root, "3.9"), "pythonw.exe"),
-            WritePython(Path.Combine(root, "3.10"), "pythonw.exe"),
             WritePython(Path.Combine(localApp, "Python39"), "pythonw.exe"),
             WritePython(Path.Combine(localApp, "Python310"), "pythonw.exe")
         };
@@ -93,7 +93,7 @@ public class LauncherTests : IDisposable
         string store = Path.GetDirectoryName(WritePython(Path.Combine(root, "WindowsApps"), "pythonw.exe"));
         string bare = Path.GetDirectoryName(WritePython(Path.Combine(root, "bare"), "python.exe"));
         string path = string.Format("{0};;{1}; \"{2}\" ", store, bare, onPath);
-        WriteInstallPath("3.9", Path.Combine(root, "3.9"), places[4]);
+        WriteInstallPath("3.9", Path.Combine(root, "3.9"), places[5]);
         WriteInstallPath("3.10", Path.Combine(root, "3.10"), "");
 
         foreach (string place in places)
