@@ -182,13 +182,13 @@ internal static class Launcher
             string trimmed = dir.Trim().Trim('"');
             if (string.IsNullOrEmpty(trimmed)) continue;
 
-            string full1 = Path.Combine(trimmed, "pythonw.exe");
-            if (IsValidExe(full1)) return full1;
+            string pythonwPath = Path.Combine(trimmed, "pythonw.exe");
+            if (IsValidExe(pythonwPath)) return pythonwPath;
 
-            string full2 = Path.Combine(trimmed, "python.exe");
-            if (IsValidExe(full2))
+            string pythonPath = Path.Combine(trimmed, "python.exe");
+            if (IsValidExe(pythonPath))
             {
-                string dirName = Path.GetDirectoryName(full2) ?? trimmed;
+                string dirName = Path.GetDirectoryName(pythonPath) ?? trimmed;
                 string w = Path.Combine(dirName, "pythonw.exe");
                 if (IsValidExe(w)) return w;
             }
